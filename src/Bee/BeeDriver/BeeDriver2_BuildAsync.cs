@@ -226,8 +226,8 @@ namespace Bee.BeeDriver
 
         static internal NPath GetDefaultLogPath(InternalState internalState)
         {
-            var extension = internalState.BuildRequest.ProfilerMode == ProfilerMode.TrackerTraceEvents ? "traceevents" : "json";
-            // For example, with a build state directory of "state" and TrackerTraceEvents the
+            var extension = internalState.BuildRequest.ProfilerMode == ProfilerMode.TraceEvents ? "traceevents" : "json";
+            // For example, with a build state directory of "state" and TraceEvents the
             // profile goes to "state/beedriver.traceevents", otherwise to "state/beedriver.json".
             var output = new NPath(internalState.BuildRequest.BuildStateDirectory).Combine("beedriver").ChangeExtension(extension);
             return output;

@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
+using Bee.BeeDriver2;
 using Bee.BinLog;
 using Bee.Core;
 using Bee.Serialization;

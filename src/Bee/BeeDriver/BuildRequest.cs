@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
+using Bee.BeeDriver2;
 using Bee.BinLog;
 using Bee.Serialization;
 

@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Bee.BinLog;
 using Bee.Serialization;
+using Unity.BuildSystem.Interface;
 
 namespace Bee.BeeDriver
 {
