@@ -76,7 +76,7 @@ namespace Bee.BeeDriver.Tests
             reader.OnBuildFinished += (in BuildFinishedMessage m) => seen.Add(m.Result);
 
             // Three bytes a read, so that every message arrives in pieces.
-            Assert.True(await reader.ReadStreamUntilEndAsync(ReadInChunksOf(3, stream), _ => null, CancellationToken.None));
+            Assert.False(await reader.ReadStreamUntilEndAsync(ReadInChunksOf(3, stream), _ => null, CancellationToken.None));
 
             Assert.Equal(new object[]
             {
@@ -91,7 +91,7 @@ namespace Bee.BeeDriver.Tests
         }
 
         [Fact]
-        public async Task BinLogReaderStopsWithFalseWhenCancelled()
+        public async Task BinLogReaderStopsWithTrueWhenCancelled()
         {
             var cancellation = new CancellationTokenSource();
             var finished = 0;
@@ -99,7 +99,7 @@ namespace Bee.BeeDriver.Tests
             reader.OnBuildFinished += (in BuildFinishedMessage m) => finished++;
             var stream = Message(4).Concat(Message(5, 0)).ToArray();
 
-            Assert.False(await reader.ReadStreamUntilEndAsync(ReadInChunksOf(5, stream, cancellation.Cancel), _ => null, cancellation.Token));
+            Assert.True(await reader.ReadStreamUntilEndAsync(ReadInChunksOf(5, stream, cancellation.Cancel), _ => null, cancellation.Token));
             Assert.Equal(0, finished);
         }
 

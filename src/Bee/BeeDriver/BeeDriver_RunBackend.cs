@@ -249,12 +249,10 @@ namespace Bee.BeeDriver
             if (receivedBuildFinished)
                 return (nodeFinishedMessages, backendBuildResult);
 
-            // When cancelled is true the stream was read to its end, not stopped by a request, so
-            // the messages are matched to the flag's value as returned by ReadStreamUntilEndAsync.
             if (cancelled)
-                diagnosticsBuilder.AppendLine("Read the full binlog without getting a BuildFinishedMessage.");
-            else
                 diagnosticsBuilder.AppendLine("Request cancelled while reading the binlog.");
+            else
+                diagnosticsBuilder.AppendLine("Read the full binlog without getting a BuildFinishedMessage.");
 
             // If the process is still running there is no exit code or output to report, so the
             // message says so and the error is thrown straight away.
@@ -270,7 +268,7 @@ namespace Bee.BeeDriver
                 throw new BeeDriverException(diagnosticsBuilder.ToString());
             }
 
-            // Exit code 4 together with a fully read stream is the only way a missing
+            // Exit code 4 together with a cancelled read is the only way a missing
             // BuildFinishedMessage gives Incomplete rather than an exception. The returned node
             // list is empty even if nodes finished earlier.
             if (cancelled && programResult.ExitCode == 4)

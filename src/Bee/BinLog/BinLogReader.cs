@@ -33,7 +33,7 @@ namespace Bee.BinLog
         public int TotalNodesQueued { get; private set; }
         public int TotalNodesFinishedToUpToDate { get; private set; }
 
-        // True when the stream has ended, false when it stopped because cancellation was requested.
+        // True when it stopped because cancellation was requested, false when the stream has ended.
         public async Task<bool> ReadStreamUntilEndAsync(Func<byte[], int, int, CancellationToken, Task<int>> read, Func<string, IDisposable> section, CancellationToken cancellationToken)
         {
             while (!cancellationToken.IsCancellationRequested)
@@ -44,12 +44,12 @@ namespace Bee.BinLog
                 using (section("ReadAsync"))
                     count = await read(_buffer, _length, _buffer.Length - _length, cancellationToken).ConfigureAwait(false);
                 if (count == 0)
-                    return true;
+                    return false;
                 _length += count;
                 using (section("ProcessMessages"))
                     ProcessMessages();
             }
-            return false;
+            return true;
         }
 
         void ProcessMessages()
