@@ -95,9 +95,9 @@ namespace Bee.BeeDriver
             foreach (var objectGeneratorFunc in state.BuildRequest.DataForBuildProgram.Storage)
                 using (state.MainProfiler.Section(objectGeneratorFunc.Method.Name))
                 {
-                    foreach (var quadrouple in objectGeneratorFunc())
-                        if (quadrouple != null)
-                            objectsForStorage.Add(quadrouple.GetType(), quadrouple);
+                    foreach (var generatedObject in objectGeneratorFunc())
+                        if (generatedObject != null)
+                            objectsForStorage.Add(generatedObject.GetType(), generatedObject);
                 }
 
             using (state.MainProfiler.Section("WriteJson"))

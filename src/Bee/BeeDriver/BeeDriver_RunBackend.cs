@@ -256,8 +256,8 @@ namespace Bee.BeeDriver
 
             // If the process is still running there is no exit code or output to report, so the
             // message says so and the error is thrown straight away.
-            var hasErrored = runningBackendProgram.HasExited(out var programResult);
-            if (!hasErrored)
+            var backendHasExited = runningBackendProgram.HasExited(out var programResult);
+            if (!backendHasExited)
             {
                 diagnosticsBuilder.AppendLine("The backend process appears to still be running.");
                 if (pipeException != null)
