@@ -73,13 +73,11 @@ namespace Bee.BeeDriver
                 if (buildRequest.DeferDagVerification)
                     WriteDataForBuildProgram(state, dagGenerationCompletionSource);
 
-                var activeBuild = new ActiveBuild
+                return new ActiveBuild
                 {
                     CurrentStatusProvider = statusProvider,
                     TaskObject = taskObject
                 };
-
-                return activeBuild;
             }
         }
 
@@ -216,7 +214,7 @@ namespace Bee.BeeDriver
             return Task.Run(() =>
             {
                 var profilerOutputFile = internalState.BuildRequest.ProfilerOutputFile;
-                var output = profilerOutputFile != null ? (NPath)profilerOutputFile : GetDefaultLogPath(internalState);
+                var output = profilerOutputFile != null ? profilerOutputFile : GetDefaultLogPath(internalState);
                 output.EnsureParentDirectoryExists();
                 internalState.MainProfiler.Write(output.ToString(), new ChromeTraceOptions
                     {ProcessName = internalState.BuildRequest.ProfilerProcessName, ProcessId = Process.GetCurrentProcess().Id, ProcessSortIndex = -2});
@@ -229,8 +227,7 @@ namespace Bee.BeeDriver
             var extension = internalState.BuildRequest.ProfilerMode == ProfilerMode.TraceEvents ? "traceevents" : "json";
             // For example, with a build state directory of "state" and TraceEvents the
             // profile goes to "state/beedriver.traceevents", otherwise to "state/beedriver.json".
-            var output = new NPath(internalState.BuildRequest.BuildStateDirectory).Combine("beedriver").ChangeExtension(extension);
-            return output;
+            return new NPath(internalState.BuildRequest.BuildStateDirectory).Combine("beedriver").ChangeExtension(extension);
         }
 
         static async Task<(bool runAgain, BeeDriverResult.Message[] updaterMessages)> WaitForAndApplyScriptUpdaters(InternalState state, Task<SourceFileUpdaterBase.Results>[] scriptUpdaterTasks, Track buildAsyncTrack)

@@ -107,10 +107,10 @@ namespace Bee.BeeDriver
                 buf = new byte[]
                 {
                     (byte)IpcOpcode.RPCResult,
-                    unchecked((byte)-1),
-                    unchecked((byte)-1),
-                    unchecked((byte)-1),
-                    unchecked((byte)-1),
+                    0xff,
+                    0xff,
+                    0xff,
+                    0xff,
                     (byte)((len >> 24) & 0xff),
                     (byte)((len >> 16) & 0xff),
                     (byte)((len >> 8) & 0xff),

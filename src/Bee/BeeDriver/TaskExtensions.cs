@@ -12,8 +12,7 @@ namespace Bee.BeeDriver
             var tcs = new TaskCompletionSource<bool>();
             // Cancellation completes tcs. Disposing the registration detaches the callback once
             // the wait ends.
-            CancellationTokenRegistration registration = cancellationToken.Register(s => ((TaskCompletionSource<bool>)s).TrySetResult(true), tcs);
-            using (registration)
+            using (cancellationToken.Register(s => ((TaskCompletionSource<bool>)s).TrySetResult(true), tcs))
             {
                 // Cancellation only ends the wait. The task keeps running, and its result or
                 // exception is dropped.
